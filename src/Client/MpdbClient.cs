@@ -311,12 +311,10 @@ namespace Mpdb.Client
                 if (dataTable.Count > 0)
                 {
                     bResult = true;
-                    // The loop reads only the last row on every pass, so the result is the
-                    // TestProcUID of the last row returned by Fill. That equals the largest only
-                    // if the query orders rows ascending by TestProcUID.
+                    // Keeps the highest TestProcUID of all the procedure's revisions.
                     for (int nCtr = 0; nCtr < (dataTable.Count); nCtr++)
                     {
-                        int nCurrentMaxTestProcUid = dataTable[dataTable.Count - 1].TestProcUID;
+                        int nCurrentMaxTestProcUid = dataTable[nCtr].TestProcUID;
                         if (nCurrentMaxTestProcUid > nTestProcUid)
                         {
                             nTestProcUid = nCurrentMaxTestProcUid;
@@ -687,8 +685,8 @@ namespace Mpdb.Client
         }
 
         /// <summary>
-        /// bResult is never set, so this always returns false, even after a successful insert.
-        /// Nothing is written when the serial number has no assembly.
+        /// Returns true when the record was inserted. Nothing is written, and false is returned,
+        /// without a connection or when the serial number has no assembly.
         /// </summary>
         public bool SaveSingleResultToMpdb(string serialNumber, int nTestUid, bool bPass, double dValueResult = 0, string sTextResult = "", string sUser = "")
         {
@@ -715,6 +713,7 @@ namespace Mpdb.Client
 
                     // insert record into MPDB
                     adapterTestRecord.InsertTestRecord(System.DateTime.Now, sUser, nAssemblyUid, nTestUid, nPass, dValueResult, sTextResult);
+                    bResult = true;
                 }
             }
             return bResult;
