@@ -1,5 +1,6 @@
 using System;
 using Mpdb.Client;
+using Mpdb.MpdbTableAdapters;
 using MySqlConnector;
 using Xunit;
 
@@ -88,8 +89,7 @@ namespace Mpdb.Tests
 
         public static void AddTestRecord(int nAssemblyUid, int nTestUid, DateTime updated, double dValueResult, string sWho = "tester")
         {
-            Execute("INSERT INTO TestRecord (Updated, Who, AssemblyUID, TestUID, Pass, ValueResult, TextResult) VALUES (?, ?, ?, ?, 1, ?, '')",
-                updated, sWho, nAssemblyUid, nTestUid, dValueResult);
+            new TestRecordTableAdapter().InsertTestRecord(updated, sWho, nAssemblyUid, nTestUid, 1, dValueResult, "");
         }
     }
 }
