@@ -12,8 +12,8 @@ namespace Mpdb
         static Regex s__AddressParser = new Regex(@"AD(?<ADDRESS>\d+)", s__RegexOptions);
         static Regex s__UidParser = new Regex(@"U(?<UID>[0-9a-fA-F]+)", s__RegexOptions);
         //Used to check if Serial number and Drawing numbers are of valid format.
-        static Regex s__SerialNoFormat = new Regex(@"[0-9]{6}[-][0-9]{3}", s__RegexOptions);
-        static Regex s__DrawingNoFormat = new Regex(@"[0-9]{4}[-][0-9]{3}[-][0-9]{2}", s__RegexOptions);
+        static Regex s__SerialNoFormat = new Regex(@"^[0-9]{6}[-][0-9]{3}$", s__RegexOptions);
+        static Regex s__DrawingNoFormat = new Regex(@"^[0-9]{4}[-][0-9]{3}[-][0-9]{2}$", s__RegexOptions);
         static Regex s__UidFormat = new Regex(@"(?<UID>[0-9a-fA-F]+)", s__RegexOptions);
         //Device Address range ranges from 2001 to 3014 only for ESD device. 
         
@@ -36,9 +36,9 @@ namespace Mpdb
             //Check if Format of Serial number and DrawingNo is as expected. If not send error warning.
             bProceed = s__SerialNoFormat.IsMatch(sSerialNumber);
             bProceed = bProceed && s__DrawingNoFormat.IsMatch(sDrawingNumber);
-            // IsMatch is not anchored, so these checks pass when the pattern appears anywhere in
-            // the text. Example: "X123456-7890" passes the serial check.
             bProceed = bProceed && s__UidFormat.IsMatch(sUID);
+            // The UID is read as hex into 32 bits; a value longer than that is a format warning.
+            bProceed = bProceed && UInt32.TryParse(s__UidFormat.Match(sUID).Groups["UID"].Value, System.Globalization.NumberStyles.AllowHexSpecifier, null, out u32_UIDReceived);
             if (!bProceed)
             {
                 //Format of arguments passed is not correct. Warning.
@@ -47,11 +47,6 @@ namespace Mpdb
 
             if (bProceed)
             {
-                // The UID is read as hex into 32 bits; a value longer than eight hex digits
-                // overflows, and the exception is not caught here because this line sits outside
-                // the try.
-                u32_UIDReceived = UInt32.Parse( s__UidFormat.Match(sUID).Groups["UID"].Value, System.Globalization.NumberStyles.AllowHexSpecifier);
-
                 try
                 {
                     if (File.Exists(sRegisterFileName))
@@ -119,7 +114,10 @@ namespace Mpdb
                                                 }
                                             }
                                         }
-                                        sLastLine = sLine;
+                                        if (s__AddressParser.IsMatch(sLine))
+                                        {
+                                            sLastLine = sLine;
+                                        }
                                     }
 
                                     // Without ForceAddressSet, any earlier record of this UID
@@ -140,13 +138,12 @@ namespace Mpdb
                                     ///2. Since UID is not found in file
                                     if (bProceed)
                                     {
-                                        // With no address on the last line, the default 2001 is
+                                        // With no address in the file, the default 2001 is
                                         // passed through GetNextAvailableAddress, so the first
                                         // address written is 2002, not 2001.
                                         string sAddressLastFound = "2001";
-                                        // The next address comes only from the last line read, not
-                                        // from the highest address in the file; a last line
-                                        // without an AD field falls back to the default.
+                                        // The next address comes from the last line that holds an
+                                        // AD field, not from the highest address in the file.
                                         if (s__AddressParser.IsMatch(sLastLine))
                                         {
                                             ///Since UID match is not found, fetch last address from end of lastline of records in register file for ESD.
@@ -163,9 +160,17 @@ namespace Mpdb
                                             // FileShare.None handle, so no other process can
                                             // change the file between reading the last line and
                                             // appending. The reader has reached end of file, so
-                                            // the new record goes at the end.
+                                            // the new record goes at the end, on a line of its own.
                                             using (StreamWriter fsWriter = new StreamWriter(fileStream)) ///Note. Used same filestream as workaround to keep fileShare be none.
                                             {
+                                                if (fileStream.Length > 0)
+                                                {
+                                                    fileStream.Seek(-1, SeekOrigin.End);
+                                                    if (fileStream.ReadByte() != '\n')
+                                                    {
+                                                        fsWriter.WriteLine();
+                                                    }
+                                                }
                                                 fsWriter.WriteLine((
                                                                         "AD" + u16_AddrNew
                                                                         + "," + "U" + u32_UIDReceived.ToString("X")

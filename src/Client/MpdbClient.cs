@@ -1038,6 +1038,10 @@ namespace Mpdb.Client
             {
                 // failed to reach the MPDB host
             }
+            finally
+            {
+                ping.Dispose();
+            }
             // A failed check clears the flag, so every query method goes back to returning its
             // empty or false result.
             m_bConnectionToMPDBEstablished = false;
