@@ -314,10 +314,10 @@ namespace Mpdb.Client
                     // Keeps the highest TestProcUID of all the procedure's revisions.
                     for (int nCtr = 0; nCtr < (dataTable.Count); nCtr++)
                     {
-                        int nCurrentMaxTestProcUid = dataTable[nCtr].TestProcUID;
-                        if (nCurrentMaxTestProcUid > nTestProcUid)
+                        int nCurrentTestProcUid = dataTable[nCtr].TestProcUID;
+                        if (nCurrentTestProcUid > nTestProcUid)
                         {
-                            nTestProcUid = nCurrentMaxTestProcUid;
+                            nTestProcUid = nCurrentTestProcUid;
                         }
                     }
                 }
@@ -587,7 +587,7 @@ namespace Mpdb.Client
                 TestDefinitionTableAdapter adapterTestDef = new TestDefinitionTableAdapter();
                 Mpdb.TestDefinitionDataTable testDefDataTable = new Mpdb.TestDefinitionDataTable();
                 TestRecordTableAdapter tableRecordAdapter = new TestRecordTableAdapter();
-                Mpdb.TestRecordDataTable recordDataTable2 = new Mpdb.TestRecordDataTable();
+                Mpdb.TestRecordDataTable recordDataTable = new Mpdb.TestRecordDataTable();
                 Mpdb.TestRecordDataTable testRecordDataMergedTable = new Mpdb.TestRecordDataTable();
 
                 if (sSerialNumber != null)
@@ -604,12 +604,12 @@ namespace Mpdb.Client
                         foreach (Mpdb.TestDefinitionRow testDefinitionRow in testDefDataTable)
                         {
                             nTestUid = (int)testDefinitionRow["TestUID"];
-                            recordDataTable2 = tableRecordAdapter.GetDataBySerialNo_TestUid(sSerialNumber, nTestProcUid, nTestUid);  // using overloaded
-                            if (recordDataTable2.Rows.Count > 0)
+                            recordDataTable = tableRecordAdapter.GetDataBySerialNo_TestUid(sSerialNumber, nTestProcUid, nTestUid);  // using overloaded
+                            if (recordDataTable.Rows.Count > 0)
                             {
                                 // Takes the last row returned for each test as the latest, which
                                 // holds only if the query orders rows by time ascending.
-                                Mpdb.TestRecordRow testRecordRow = recordDataTable2.Rows[recordDataTable2.Rows.Count - 1] as Mpdb.TestRecordRow;  // Take latest so "[count-1]"
+                                Mpdb.TestRecordRow testRecordRow = recordDataTable.Rows[recordDataTable.Rows.Count - 1] as Mpdb.TestRecordRow;  // Take latest so "[count-1]"
 
                                 // Create a new testRecordRow to be used in merging
                                 // then add this new row to the merged table
@@ -896,9 +896,9 @@ namespace Mpdb.Client
                     szTDCR = new string[tableTDCRecord.Count];
                     int n = 0;
 
-                    foreach (Mpdb.TdcrRecordRow szRow in tableTDCRecord)
+                    foreach (Mpdb.TdcrRecordRow row in tableTDCRecord)
                     {
-                        szTDCR[n++] = szRow.SerialNo;
+                        szTDCR[n++] = row.SerialNo;
                     }
                 }
             }
@@ -988,18 +988,18 @@ namespace Mpdb.Client
                     // get relevant TestDef for this TDCR  (26kHz, 40kHz, Tx 30kHz, etc.)
                     // use this Uid to find matching test record
                     TestRecordTableAdapter testRecordAdapter = new TestRecordTableAdapter();
-                    Mpdb.TestRecordDataTable testRecordDataTable1 = testRecordAdapter.GetDataBySerialNumber_TestProcUid(szName, nTestProcUid);
+                    Mpdb.TestRecordDataTable testRecordDataTable = testRecordAdapter.GetDataBySerialNumber_TestProcUid(szName, nTestProcUid);
 
-                    foreach (Mpdb.TestRecordRow row in testRecordDataTable1)
+                    foreach (Mpdb.TestRecordRow row in testRecordDataTable)
                     {
                         if (row.TestNo == szFreq)
                         {
-                            DateTime result = row.Updated;
-                            TimeSpan now = DateTime.Now - result;
+                            DateTime dtUpdated = row.Updated;
+                            TimeSpan tsAge = DateTime.Now - dtUpdated;
                             // Counts whole days, so anything up to 365 days and some hours old
                             // still counts as valid. The first matching row in query order decides
                             // the result.
-                            if(now.Days < 366)
+                            if(tsAge.Days < 366)
                             {
                                 // A frequency of 0 checks only that the calibration is recent and
                                 // leaves calvalue at 0.
