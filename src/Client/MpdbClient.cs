@@ -331,9 +331,8 @@ namespace Mpdb.Client
             dt = new DataTable();
             if (m_bConnectionToMPDBEstablished)
             {
-                Mpdb.TestProcDataTable testProcDataTable = new Mpdb.TestProcDataTable();
                 TestProcTableAdapter testProcTableAdapter = new TestProcTableAdapter();
-                testProcDataTable = testProcTableAdapter.GetDataByTestProcUid(nTestProcUid);
+                Mpdb.TestProcDataTable testProcDataTable = testProcTableAdapter.GetDataByTestProcUid(nTestProcUid);
                 if (testProcDataTable.Count > 0)
                 {
                     bSuccess = true;
@@ -353,7 +352,6 @@ namespace Mpdb.Client
             if (m_bConnectionToMPDBEstablished)
             {
                 TestProcTableAdapter adapter = new TestProcTableAdapter();
-                int nMaxTestProcUid = 0;
 
                 adapter.Fill(dataTable, sTestProcedure);
                 if (dataTable.Count > 0)
@@ -384,10 +382,9 @@ namespace Mpdb.Client
                             Mpdb.TestRecordDataTable recordDataTable = recordTableAdapter.GetDataBySerialNo_TestUid(sSerialNumber, testProcRow.TestProcUID, nTestUid);
                             if (recordDataTable.Count > 0)
                             {
-                               if (testProcRow.TestProcUID > nMaxTestProcUid)
+                               if (testProcRow.TestProcUID > nTestProcUid)
                                {
                                     nTestProcUid = testProcRow.TestProcUID;
-                                    nMaxTestProcUid = nTestProcUid;
                                }
                             }
                         }
@@ -484,15 +481,13 @@ namespace Mpdb.Client
             {
                 int nTestUid;
                 TestDefinitionTableAdapter adapterTestDef = new TestDefinitionTableAdapter();
-                Mpdb.TestDefinitionDataTable testDefDataTable = new Mpdb.TestDefinitionDataTable();
                 TestRecordTableAdapter tableRecordAdapter = new TestRecordTableAdapter();
-                Mpdb.TestRecordDataTable recordDataTable = new Mpdb.TestRecordDataTable();
                 Mpdb.TestRecordDataTable testRecordDataMergedTable = new Mpdb.TestRecordDataTable();
 
                 // Retrieve the TestDefDataTable And make sure of relationship
                 // between table type and string name
                 // No need to check existence of retrieval b/c control how called.
-                testDefDataTable = adapterTestDef.GetDataByTestProcUid(nTestProcUid);
+                Mpdb.TestDefinitionDataTable testDefDataTable = adapterTestDef.GetDataByTestProcUid(nTestProcUid);
 
                 // Only checks that some record exists for the procedure. The rows themselves are
                 // then fetched per test definition, so records whose TestUID is not among the
@@ -504,7 +499,7 @@ namespace Mpdb.Client
                     // Have a testDef for this TestProc; now find all matching test records
                     {
                         nTestUid = (int)testDefinitionRow["TestUID"];
-                        recordDataTable = tableRecordAdapter.GetDataByTestProcUid_TestUid(nTestProcUid, nTestUid);  // using overloaded						
+                        Mpdb.TestRecordDataTable recordDataTable = tableRecordAdapter.GetDataByTestProcUid_TestUid(nTestProcUid, nTestUid);  // using overloaded						
                         if (recordDataTable.Rows.Count > 0)
                         {
                             // Create a new testRecordRow to be used in merging
@@ -551,8 +546,7 @@ namespace Mpdb.Client
             if (m_bConnectionToMPDBEstablished)
             {
                 TestRecordTableAdapter testRecordTableAdapter = new TestRecordTableAdapter();
-                Mpdb.TestRecordDataTable testRecordDataTable = new Mpdb.TestRecordDataTable();
-                testRecordDataTable = testRecordTableAdapter.GetDataBySerialNumber_TestProcUid(sSerialNumber, nTestProcUid);
+                Mpdb.TestRecordDataTable testRecordDataTable = testRecordTableAdapter.GetDataBySerialNumber_TestProcUid(sSerialNumber, nTestProcUid);
                 if (testRecordDataTable.Count > 0)
                 {
                     bSuccess = true;
@@ -585,9 +579,7 @@ namespace Mpdb.Client
                 // Declarations
                 int nTestUid;
                 TestDefinitionTableAdapter adapterTestDef = new TestDefinitionTableAdapter();
-                Mpdb.TestDefinitionDataTable testDefDataTable = new Mpdb.TestDefinitionDataTable();
                 TestRecordTableAdapter tableRecordAdapter = new TestRecordTableAdapter();
-                Mpdb.TestRecordDataTable recordDataTable = new Mpdb.TestRecordDataTable();
                 Mpdb.TestRecordDataTable testRecordDataMergedTable = new Mpdb.TestRecordDataTable();
 
                 if (sSerialNumber != null)
@@ -595,7 +587,7 @@ namespace Mpdb.Client
                     // Retrieve the TestDefDataTable And make sure of relationship
                     // between table type and string name
                     // No need to check existence of retrieval b/c control how called.
-                    testDefDataTable = adapterTestDef.GetDataByTestProcUid(nTestProcUid); // Retrieving from TestDef
+                    Mpdb.TestDefinitionDataTable testDefDataTable = adapterTestDef.GetDataByTestProcUid(nTestProcUid); // Retrieving from TestDef
 
                     // Have TestDef for this TestProc; now find all matching test records
                     if (tableRecordAdapter.GetDataBySerialNumber_TestProcUid(sSerialNumber, nTestProcUid).Count > 0)  // check MPDB for data with this string
@@ -604,7 +596,7 @@ namespace Mpdb.Client
                         foreach (Mpdb.TestDefinitionRow testDefinitionRow in testDefDataTable)
                         {
                             nTestUid = (int)testDefinitionRow["TestUID"];
-                            recordDataTable = tableRecordAdapter.GetDataBySerialNo_TestUid(sSerialNumber, nTestProcUid, nTestUid);  // using overloaded
+                            Mpdb.TestRecordDataTable recordDataTable = tableRecordAdapter.GetDataBySerialNo_TestUid(sSerialNumber, nTestProcUid, nTestUid);  // using overloaded
                             if (recordDataTable.Rows.Count > 0)
                             {
                                 // Takes the last row returned for each test as the latest, which
@@ -651,10 +643,9 @@ namespace Mpdb.Client
                 // null. It is not in any table's Rows collection.
                 Mpdb.TestRecordRow testRecordRow = testRecordDataTable.NewTestRecordRow();
 
-                DataRow[] foundRows;
                 // Single quotes are doubled so the value stays inside the Select filter's string
                 // literal, and a null test number becomes an empty string.
-                foundRows = testRecordDataTable.Select("TestNo = '" + (sTestNo ?? "").Replace("'", "''") + "'");
+                DataRow[] foundRows = testRecordDataTable.Select("TestNo = '" + (sTestNo ?? "").Replace("'", "''") + "'");
                 if (foundRows.Length != 0)
                 {
                     bResult = true;
@@ -672,9 +663,7 @@ namespace Mpdb.Client
             if (m_bConnectionToMPDBEstablished)
             {
                 TestDefinitionTableAdapter testDefinitionTableAdapter = new TestDefinitionTableAdapter();
-                Mpdb.TestDefinitionDataTable testDefinitionDataTable = new Mpdb.TestDefinitionDataTable();
-
-                testDefinitionDataTable = testDefinitionTableAdapter.GetDataByTestProcUid(nTestProcUid);
+                Mpdb.TestDefinitionDataTable testDefinitionDataTable = testDefinitionTableAdapter.GetDataByTestProcUid(nTestProcUid);
                 if (testDefinitionDataTable.Count > 0)
                 {
                     bSuccess = true;
@@ -815,8 +804,7 @@ namespace Mpdb.Client
                 // Get TestDefinitionTable associated with a TestProcUid
 
                 TestDefinitionTableAdapter testDefinitionTableAdapter = new TestDefinitionTableAdapter();
-                Mpdb.TestDefinitionDataTable testdefinitionDataTable = new Mpdb.TestDefinitionDataTable();
-                testdefinitionDataTable = testDefinitionTableAdapter.GetDataByTestProcUid(nTestProcUid);
+                Mpdb.TestDefinitionDataTable testdefinitionDataTable = testDefinitionTableAdapter.GetDataByTestProcUid(nTestProcUid);
 
                 if (testdefinitionDataTable.Count > 0)
                 {
@@ -888,10 +876,9 @@ namespace Mpdb.Client
                 if (GetTestProcUidOfLatestTestProcedure(szTestProcedure, out nTestProcUid))
                 {
                     TdcrRecordTableAdapter adapterTDCRRecord = new TdcrRecordTableAdapter();
-                    Mpdb.TdcrRecordDataTable tableTDCRecord = new Mpdb.TdcrRecordDataTable();
                     // This lists every TDCR record for the procedure name. The newest-revision UID
                     // only gates whether the list is built and is not used as a filter.
-                    tableTDCRecord = adapterTDCRRecord.GetData(szTestProcedure);
+                    Mpdb.TdcrRecordDataTable tableTDCRecord = adapterTDCRRecord.GetData(szTestProcedure);
 
                     szTDCR = new string[tableTDCRecord.Count];
                     int n = 0;
