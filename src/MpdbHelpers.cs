@@ -235,32 +235,29 @@ namespace Mpdb
         // This is set before any digit is parsed, so it holds all four characters even when some
         // are not digits.
         TypeNoAsString = sTypeNumberAsString;
+        for (int i = 0; i < 4; i++)
         {
-          for (int i = 0; i < 4; i++)
+          // A character that is not a digit is skipped, so its field keeps its earlier value
+          // (UNKNOWN). The cast does not check the range: a digit with no matching member, such
+          // as 9 for Material, gives an enum value with no name.
+          if (ushort.TryParse(carrTypeNo[i].ToString(), out value))
           {
-            // A character that is not a digit is skipped, so its field keeps its earlier value
-            // (UNKNOWN). The cast does not check the range: a digit with no matching member, such
-            // as 9 for Material, gives an enum value with no name.
-            if (ushort.TryParse(carrTypeNo[i].ToString(), out value))
+            // Each digit position maps to one field. For example, "5844" gives FiveThousand,
+            // GLASS, MIDI and MF_SUPER_DIR.
+            switch(i)
             {
-              // Each digit position maps to one field. For example, "5844" gives FiveThousand,
-              // GLASS, MIDI and MF_SUPER_DIR.
-              switch(i)
-              {
-                case 0:
-                  DepthRating = (eDepthRating)value;
-                  break;
-                case 1:
-                  Material = (eMaterial)value;
-                  break;
-                    case 2:
-                  Housing = (eHousing)value;
-                  break;
-                case 3:
-                  Transducer = (eTransducer)value;
-                  break;
-                    
-              }
+              case 0:
+                DepthRating = (eDepthRating)value;
+                break;
+              case 1:
+                Material = (eMaterial)value;
+                break;
+              case 2:
+                Housing = (eHousing)value;
+                break;
+              case 3:
+                Transducer = (eTransducer)value;
+                break;
             }
           }
         }
@@ -674,8 +671,7 @@ namespace Mpdb
       float fVariance = 0.0f;
       float fSD = 0.0f;
       int nResults = da_Results.Length;
-      // Counts the readings within nNumberOfSDs standard deviations, whatever that number is.
-      int nWithin3SDs = 0;
+      int nWithinSDs = 0;
       // Mean
       for (int i = 0; i < nResults; i++)
       {
@@ -700,12 +696,12 @@ namespace Mpdb
         if (Math.Abs(da_Results[i] - fMean) <= (fSD * nNumberOfSDs))
         {
           fResult += da_Results[i];
-          nWithin3SDs++;
+          nWithinSDs++;
         }
       }
-      if (nWithin3SDs > 0)
+      if (nWithinSDs > 0)
       {
-        fResult /= nWithin3SDs;
+        fResult /= nWithinSDs;
       }
       else
       {
